@@ -1,5 +1,3 @@
-using Torlatix.CaptureService.Contracts.Helpers;
-using Torlatix.CaptureService.Logging;
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -9,10 +7,7 @@ using System.Text;
 using System.Web;
 using System.Web.Security;
 using Torlatix.FlexiCapture.Authentication.Management;
-using Torlatix.FlexiCapture.Authentication.Serialization;
 using System.IO;
-using Torlatix.CaptureService.Contracts.Errors;
-using Torlatix.CaptureService.Common.Events;
 using Microsoft.Web.Administration;
 using System.Security.Principal;
 using System.DirectoryServices.AccountManagement;
