@@ -149,6 +149,7 @@ namespace Torlatix.FlexiCapture
 		{
 			if (connection != null && connection.State == ConnectionState.Open)
 				connection.Close();
+			GC.SuppressFinalize(this);
 		}
 	}
 
