@@ -1,9 +1,6 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using System.Net;
-using System.Net.Sockets;
-using System.Threading;
 using Microsoft.Win32;
 
 namespace Torlatix.FlexiCapture.Authentication.Tests
@@ -25,10 +22,7 @@ namespace Torlatix.FlexiCapture.Authentication.Tests
 
         public Database()
         {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            Port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
+            Port = IisMachine.FreePort();
             string seed = Path.Combine(IisMachine.Root, "tests", "seed.txt");
             server = Process.Start(new ProcessStartInfo("mono", string.Format("{0} {1} {2} {3} {4}",
                 Path.Combine(IisMachine.Root, "build", "SqlServer.exe"), Port, Login, Password, seed)) { UseShellExecute = false, RedirectStandardOutput = true });

@@ -2,6 +2,8 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Xml.Linq;
 using System.Xml.XPath;
 using Xunit;
@@ -54,6 +56,15 @@ namespace Torlatix.FlexiCapture.Authentication.Tests
         }
 
         public int ExitCode { get; private set; }
+
+        public static int FreePort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
 
         /// <summary>
         /// The elements at the XPath in the file (a path below the machine's folder).
