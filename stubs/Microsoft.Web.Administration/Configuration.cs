@@ -32,6 +32,11 @@ namespace Microsoft.Web.Administration
         }
 
         /// <summary>
+        /// The site and virtual path of a web.config; null for applicationHost.config and administration.config.
+        /// </summary>
+        internal string SitePath;
+
+        /// <summary>
         /// Gets the section groups and sections declared in configSections.
         /// </summary>
         public SectionGroup RootSectionGroup
@@ -68,8 +73,13 @@ namespace Microsoft.Web.Administration
             section.Schema = manager.FindSchema(sectionPath);
             section.Xml = Find(sectionPath, locationPath, false);
             section.Create = () => Find(sectionPath, locationPath, true);
-            section.IsLocked = (locationPath != null || Path.GetFileName(path) == "web.config")
+            section.IsLocked = (locationPath != null || SitePath != null)
                 && IsDenied(manager.GetApplicationHostConfiguration().RootSectionGroup, sectionPath.Split('/'), 0);
+            if (SitePath != null)
+            {
+                manager.GetApplicationHostConfiguration().Collect(section.Inherited, sectionPath, SitePath);
+                section.Inherited.Reverse();
+            }
             return section;
         }
 

@@ -38,12 +38,15 @@ namespace Microsoft.Web.Administration
         }
 
         /// <summary>
-        /// Gets the web.config of the folder that the virtual path of the site maps to.
+        /// Gets the web.config of the folder that the virtual path of the site maps to; its sections read through
+        /// to applicationHost.config's section and location paths at or above the site's path.
         /// </summary>
         public Configuration GetWebConfiguration(string siteName, string virtualPath)
         {
             Site site = Sites.First(s => s.Name == siteName);
-            return Open(Path.Combine(site.MapPath(virtualPath), "web.config"));
+            Configuration configuration = Open(Path.Combine(site.MapPath(virtualPath), "web.config"));
+            configuration.SitePath = siteName + virtualPath;
+            return configuration;
         }
 
         /// <summary>
