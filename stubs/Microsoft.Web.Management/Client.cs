@@ -123,13 +123,10 @@ namespace Microsoft.Web.Management.Client
         protected TaskItem(string text, string category)
         {
             Text = text;
-            Category = category;
             Enabled = true;
         }
 
         public string Text { get; private set; }
-
-        public string Category { get; private set; }
 
         public bool Enabled { get; set; }
     }
