@@ -111,6 +111,12 @@ namespace Torlatix.FlexiCapture.Authentication.Tests
 
             Assert.False(settings.Initialize());
             Assert.Equal(database.ConnectionString("not-encrypted"), settings.ConnectionString);
+
+            Database.Configure(database.ConnectionString(""));
+            settings = new DBManager();
+
+            Assert.False(settings.Initialize());
+            Assert.Equal(database.ConnectionString(""), settings.ConnectionString);
         }
 
         [Fact]

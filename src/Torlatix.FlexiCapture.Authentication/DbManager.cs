@@ -707,7 +707,7 @@ namespace Torlatix.FlexiCapture
 
 		private static string decryptAES(string str)
 		{
-			string result = null;
+			string result = str;
 			if(str.Length > 0)
 			{
 				try
