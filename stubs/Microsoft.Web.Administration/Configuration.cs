@@ -29,6 +29,9 @@ namespace Microsoft.Web.Administration
             {
                 document.AppendChild(document.CreateElement("configuration"));
             }
+            document.NodeChanging += ThrowWhenCommitted;
+            document.NodeInserting += ThrowWhenCommitted;
+            document.NodeRemoving += ThrowWhenCommitted;
         }
 
         /// <summary>
@@ -122,6 +125,14 @@ namespace Microsoft.Web.Administration
             using (var writer = XmlWriter.Create(path, new XmlWriterSettings { Indent = true }))
             {
                 document.Save(writer);
+            }
+        }
+
+        private void ThrowWhenCommitted(object sender, XmlNodeChangedEventArgs e)
+        {
+            if (manager.Committed)
+            {
+                throw new InvalidOperationException("The configuration object is read only, because it has been committed by a call to ServerManager.CommitChanges().");
             }
         }
 

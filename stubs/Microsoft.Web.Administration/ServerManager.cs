@@ -62,6 +62,11 @@ namespace Microsoft.Web.Administration
         }
 
         /// <summary>
+        /// True once the changes are committed: as in IIS, the manager's configurations are then read only.
+        /// </summary>
+        internal bool Committed { get; private set; }
+
+        /// <summary>
         /// Writes each configuration that was opened.
         /// </summary>
         public void CommitChanges()
@@ -70,6 +75,7 @@ namespace Microsoft.Web.Administration
             {
                 configuration.Save();
             }
+            Committed = true;
         }
 
         public void Dispose()

@@ -860,6 +860,7 @@ namespace Torlatix.FlexiCapture.Authentication
                 writeMachineKeysToApp(decryptKey, validationKey, manager, rootSiteName, apllicationsPath);
                 apllicationsPath = "/FlexiCapture11/Scanning";
                 writeMachineKeysToApp(decryptKey, validationKey, manager, rootSiteName, apllicationsPath);
+                manager.CommitChanges();
             }
         }
 
@@ -874,8 +875,6 @@ namespace Torlatix.FlexiCapture.Authentication
                 machineKeySection["decryptionKey"] = decryptKey;
                 machineKeySection["validation"] = "SHA1";
                 machineKeySection["validationKey"] = validationKey;
-
-                serverManager.CommitChanges();
             }
             catch (Exception)
             { }
