@@ -3,7 +3,7 @@ namespace Torlatix.FlexiCapture.Authentication {
   
   internal class AuthenticationFailureEvent: WebAuthenticationFailureAuditEvent {
     public AuthenticationFailureEvent(object sender, string username)
-      : base("Authentication failure", sender, 100001, username) {
+      : base("Authentication failure", sender, EventCodes.AuthenticationFailure, username) {
     }
   }
 }

@@ -3,7 +3,7 @@ namespace Torlatix.FlexiCapture.Authentication {
   
   internal class AuthenticationSuccessEvent: WebAuthenticationSuccessAuditEvent {
     public AuthenticationSuccessEvent(object sender, string username)
-      : base("Authentication success", sender, 100002, username) {
+      : base("Authentication success", sender, EventCodes.AuthenticationSuccess, username) {
     }
   }
 }

@@ -6,7 +6,7 @@ namespace Torlatix.FlexiCapture.Authentication {
     Exception _exception;
 
     public CredentialCacheAddErrorEvent(object sender, string username, Exception exception)
-      : base("Failed to add credential identifier for: " + username, sender, 100005) {
+      : base("Failed to add credential identifier for: " + username, sender, EventCodes.CacheAdd) {
       _exception = exception;
     }
 

@@ -3,7 +3,7 @@ namespace Torlatix.FlexiCapture.Authentication {
   
   internal class CredentialCacheAddEvent: WebAuditEvent {
     public CredentialCacheAddEvent(object sender, string username)
-      : base("Credential identifier added for: " + username, sender, 100005) {
+      : base("Credential identifier added for: " + username, sender, EventCodes.CacheAdd) {
     }
   }
 }

@@ -3,7 +3,7 @@ namespace Torlatix.FlexiCapture.Authentication {
   
   internal class CredentialCacheHitEvent: WebAuditEvent {
     public CredentialCacheHitEvent(object sender, string username)
-      : base("Cache hit for: " + username, sender, 100003) {
+      : base("Cache hit for: " + username, sender, EventCodes.CacheHit) {
     }
   }
 }

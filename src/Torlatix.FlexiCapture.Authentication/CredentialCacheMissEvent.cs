@@ -3,7 +3,7 @@ namespace Torlatix.FlexiCapture.Authentication {
   
   internal class CredentialCacheMissEvent: WebAuditEvent {
     public CredentialCacheMissEvent(object sender, string username)
-      : base("Cache miss for: " + username, sender, 100003) {
+      : base("Cache miss for: " + username, sender, EventCodes.CacheHit) {
     }
   }
 }
