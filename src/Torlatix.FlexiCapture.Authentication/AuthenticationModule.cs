@@ -105,7 +105,7 @@ namespace Torlatix.FlexiCapture.Authentication
         {
             get
             {
-                return (CustomAuthenticationSection)(object)WebConfigurationManager.GetSection(HttpContext.Current, CustomAuthenticationSection.SectionName, typeof(CustomAuthenticationSection)); 
+                return (CustomAuthenticationSection)WebConfigurationManager.GetSection(HttpContext.Current, CustomAuthenticationSection.SectionName, typeof(CustomAuthenticationSection)); 
             }
         }
 

@@ -326,7 +326,7 @@ namespace Torlatix.FlexiCapture.Authentication
                 var isUsedIsapiLoaderAllowed = false;
                 foreach (ConfigurationElement element in isapiCgiRestrictionCollection)
                 {
-                    if (((string)element["path"]).ToString().Equals(virtualDirectory, StringComparison.OrdinalIgnoreCase))
+                    if (((string)element["path"]).Equals(virtualDirectory, StringComparison.OrdinalIgnoreCase))
                     {
                         isUsedIsapiLoaderAllowed = true;
                         break;
@@ -534,7 +534,7 @@ namespace Torlatix.FlexiCapture.Authentication
 
                 foreach (ConfigurationElement element in monitoringAppSettingsSection.GetCollection())
                 {
-                    if (((string)element["key"]).ToString() == "ShowCustomAuthenticationUI")
+                    if ((string)element["key"] == "ShowCustomAuthenticationUI")
                     {
                         element["value"] = "true";
                         isElementPresent = true;
@@ -634,7 +634,7 @@ namespace Torlatix.FlexiCapture.Authentication
 
                     foreach (ConfigurationElement element in monitoringAppSettingsSection.GetCollection())
                     {
-                        if (((string)element["key"]).ToString() == "ShowCustomAuthenticationUI")
+                        if ((string)element["key"] == "ShowCustomAuthenticationUI")
                         {
                             element["value"] = "false";
                         }
