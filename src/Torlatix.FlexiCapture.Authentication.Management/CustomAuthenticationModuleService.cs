@@ -25,8 +25,7 @@ namespace Torlatix.FlexiCapture.Authentication.Management {
     CustomAuthenticationSection Configuration {
       get {
         if (_config == null) {
-          ManagementConfiguration p = ManagementUnit.Configuration;
-          _config = (CustomAuthenticationSection)p.GetSection(CustomAuthenticationSection.SectionName, typeof(CustomAuthenticationSection));
+          _config = (CustomAuthenticationSection)ManagementUnit.Configuration.GetSection(CustomAuthenticationSection.SectionName, typeof(CustomAuthenticationSection));
         }
 
         return _config;

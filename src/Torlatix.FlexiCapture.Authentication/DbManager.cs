@@ -224,8 +224,7 @@ namespace Torlatix.FlexiCapture
         /// <returns>Hash</returns>
 		public static string GetPasswordHash(string password)
 		{
-			Encoding enc = Encoding.GetEncoding(1200);
-			var hashSrc = enc.GetBytes(password);
+			var hashSrc = Encoding.Unicode.GetBytes(password);
 
 			//hashing string
 			var hash = new SHA1CryptoServiceProvider();
@@ -258,7 +257,6 @@ namespace Torlatix.FlexiCapture
 				{
 					// Ignore the Email field reader.GetValue(3) - Email
 
-					var value = reader.GetValue(2);
 					UserPasswordInfo info = new UserPasswordInfo();
 
 					info.UserName = reader.GetString(0);
